@@ -1,0 +1,20 @@
+using System.Runtime.Serialization;
+
+namespace Jalvavia.AddIn.Models
+{
+    [DataContract]
+    public sealed class ActivateLicenseRequest
+    {
+        [DataMember(Name = "licenseKey")]
+        public string LicenseKey { get; set; } = string.Empty;
+
+        [DataMember(Name = "deviceId")]
+        public string DeviceId { get; set; } = string.Empty;
+
+        [DataMember(Name = "deviceName")]
+        public string DeviceName { get; set; } = string.Empty;
+
+        [DataMember(Name = "productCode")]
+        public string ProductCode { get; set; } = "JALVAVIA";
+    }
+}

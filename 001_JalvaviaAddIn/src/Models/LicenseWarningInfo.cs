@@ -1,0 +1,8 @@
+namespace Jalvavia.AddIn.Models
+{
+    public sealed class LicenseWarningInfo
+    {
+        public int DaysRemaining { get; set; }
+        public string Message { get; set; } = string.Empty;
+    }
+}
