@@ -354,7 +354,7 @@ namespace Jalvavia.AddIn
 
             // A missing licence gets no popup; only other inactive states warn, with a default
             // text when the message is blank.
-            if (showWarning && !access.IsActive && access.State != Jalvavia.AddIn.Models.LicenseState.Missing)
+            if (showWarning && !access.IsActive && access.State != LicenseAccessState.NotActivated)
             {
                 MessageBox.Show(
                     string.IsNullOrWhiteSpace(access.Message)

@@ -342,7 +342,7 @@ namespace Jalvavia.AddIn.Forms
         {
             try
             {
-                var updateResult = _services.UpdateService.CheckForUpdates(manual: true);
+                var updateResult = _services.UpdateService.CheckForUpdates(ignorePromptHistory: true);
                 if (!string.IsNullOrWhiteSpace(updateResult.ErrorMessage))
                 {
                     MessageBox.Show(this, updateResult.ErrorMessage, "Обновление Jalvavia", MessageBoxButtons.OK, MessageBoxIcon.Warning);

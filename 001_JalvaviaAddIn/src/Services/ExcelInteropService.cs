@@ -507,11 +507,15 @@ namespace Jalvavia.AddIn.Services
         /// </summary>
         private static object CreateExcelApp()
         {
-            Type excelType = Type.GetTypeFromProgID("Excel.Application");
-            if (excelType == null)
-                throw new InvalidOperationException("Excel.Application не зарегистрирован.");
-
-            object excel = Activator.CreateInstance(excelType);
+            object excel;
+            try
+            {
+                excel = Microsoft.VisualBasic.Interaction.CreateObject("Excel.Application");
+            }
+            catch (Exception ex)
+            {
+                throw new InvalidOperationException("Excel.Application не зарегистрирован.", ex);
+            }
 
             excel.GetType().InvokeMember(
                 "DisplayAlerts",

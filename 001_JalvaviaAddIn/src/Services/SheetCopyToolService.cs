@@ -824,13 +824,15 @@ namespace Jalvavia.AddIn.Services
 
             try
             {
-                Type excelType = Type.GetTypeFromProgID("Excel.Application");
-                if (excelType == null)
+                try
+                {
+                    excelApp = Microsoft.VisualBasic.Interaction.CreateObject("Excel.Application");
+                }
+                catch
                 {
                     return result;
                 }
 
-                excelApp = Activator.CreateInstance(excelType);
                 TrySetProperty(excelApp, "Visible", false);
                 TrySetProperty(excelApp, "DisplayAlerts", false);
 

@@ -7,7 +7,7 @@ namespace Jalvavia.AddIn.Forms
     /// Fixed dialog without maximize or minimize, so the absolute control positions stay valid at
     /// the 802 by 649 client size.
     /// </summary>
-    public class черновик2 : Form
+    public partial class PicassoStudioForm : Form
     {
         /// <summary>
         /// Disposed only when non-null.
@@ -92,7 +92,7 @@ namespace Jalvavia.AddIn.Forms
         /// The form wires no event handlers here, so buttons, checkboxes and the preview boxes do
         /// nothing until a caller attaches handlers or fills values.
         /// </summary>
-        public черновик2()
+        public PicassoStudioForm()
         {
             InitializeComponent();
         }
@@ -641,7 +641,7 @@ this.Controls.Add(this.groupBoxSource);
 this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedDialog;
 this.MaximizeBox = false;
 this.MinimizeBox = false;
-this.Name = "черновик2";
+this.Name = "PicassoStudioForm";
 this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
 this.Text = "Picasso";
 

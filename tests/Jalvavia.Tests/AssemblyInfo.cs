@@ -1,0 +1,4 @@
+using Xunit;
+
+// WinForms from several test threads at once breaks under Mono.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
