@@ -109,8 +109,9 @@ namespace Jalvavia.AddIn.Forms
         }
 
         /// <summary>
-        /// Every NumericUpDown keeps the default range of 0 to 100, so widths, heights, anchor
-        /// coordinates and X-row values above 100 or below zero cannot be entered.
+        /// The anchor and table-width boxes take up to 2000 mm, anchor X also negative values since
+        /// it is measured from the sheet's centre; the text height and X-row boxes keep the default
+        /// range of 0 to 100.
         /// </summary>
         private void InitializeComponent()
         {
@@ -404,12 +405,15 @@ this.labelPositionHint.TabIndex = 4;
 this.labelPositionHint.Text = "Задаётся положение верхней центральной точки таблицы";
 
 this.numericAnchorY.DecimalPlaces = 2;
+this.numericAnchorY.Maximum = new decimal(new int[] { 2000, 0, 0, 0 });
 this.numericAnchorY.Location = new System.Drawing.Point(202, 50);
 this.numericAnchorY.Name = "numericAnchorY";
 this.numericAnchorY.Size = new System.Drawing.Size(111, 20);
 this.numericAnchorY.TabIndex = 3;
 
 this.numericAnchorX.DecimalPlaces = 2;
+this.numericAnchorX.Maximum = new decimal(new int[] { 2000, 0, 0, 0 });
+this.numericAnchorX.Minimum = new decimal(new int[] { 2000, 0, 0, -2147483648 });
 this.numericAnchorX.Location = new System.Drawing.Point(202, 24);
 this.numericAnchorX.Name = "numericAnchorX";
 this.numericAnchorX.Size = new System.Drawing.Size(111, 20);
@@ -482,6 +486,7 @@ this.labelTableWidth.TabIndex = 7;
 this.labelTableWidth.Text = "Ширина таблицы";
 
 this.numericTableWidth.DecimalPlaces = 2;
+this.numericTableWidth.Maximum = new decimal(new int[] { 2000, 0, 0, 0 });
 this.numericTableWidth.Location = new System.Drawing.Point(268, 538);
 this.numericTableWidth.Name = "numericTableWidth";
 this.numericTableWidth.Size = new System.Drawing.Size(60, 20);
