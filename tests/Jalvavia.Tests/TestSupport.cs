@@ -2,7 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
+using System.Threading;
 using System.Windows.Forms;
 
 namespace Jalvavia.Tests
@@ -67,7 +71,7 @@ namespace Jalvavia.Tests
     {
         private readonly Queue<Action<Form>> _steps;
         private readonly HashSet<Form> _seen;
-        private readonly Timer _timer = new Timer { Interval = 50 };
+        private readonly System.Windows.Forms.Timer _timer = new System.Windows.Forms.Timer { Interval = 50 };
 
         public DialogDriver(params Action<Form>[] steps)
         {
@@ -78,6 +82,9 @@ namespace Jalvavia.Tests
         }
 
         public List<string> Titles { get; } = new List<string>();
+
+        /// <summary>The messages of the message boxes answered (Mono draws them from this field).</summary>
+        public List<string> Messages { get; } = new List<string>();
 
         public int Remaining => _steps.Count;
 
@@ -101,13 +108,106 @@ namespace Jalvavia.Tests
 
             _seen.Add(form);
             Titles.Add(form.Text);
-            _steps.Dequeue()(form);
+            object message = form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(form);
+            if (message != null)
+            {
+                Messages.Add((string)message);
+            }
+
+            // Run from the message queue, not inside the tick, so that a dialog the step opens
+            // leaves the timer free to answer it.
+            Action<Form> step = _steps.Dequeue();
+            form.BeginInvoke((Action)(() => step(form)));
         }
 
         public void Dispose()
         {
             _timer.Stop();
             _timer.Dispose();
+        }
+    }
+}
+
+namespace Jalvavia.Tests
+{
+    /// <summary>
+    /// The licence and update servers' stand-in (build/JalvaviaServer.exe) on a free local port,
+    /// serving the files of its updates folder. Its log of requests is kept.
+    /// </summary>
+    internal sealed class StandInServer : IDisposable
+    {
+        private readonly System.Diagnostics.Process _process;
+        private readonly List<string> _log = new List<string>();
+
+        public StandInServer()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            Port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            UpdatesFolder = Path.Combine(Path.GetTempPath(), "jalvavia-updates-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(UpdatesFolder);
+
+            _process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
+            {
+                FileName = System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName,
+                Arguments = "\"" + Path.Combine(BuildFolder, "JalvaviaServer.exe") + "\" --port " + Port + " --updates \"" + UpdatesFolder + "\"",
+                UseShellExecute = false,
+                RedirectStandardOutput = true
+            });
+            _process.OutputDataReceived += (sender, e) => { lock (_log) { if (e.Data != null) { _log.Add(e.Data); } } };
+            _process.BeginOutputReadLine();
+            for (int i = 0; i < 100 && !Log.Any(line => line.StartsWith("Listening")); i++)
+            {
+                Thread.Sleep(100);
+            }
+        }
+
+        /// <summary>build/ at the repository's root, where the solution puts every program.</summary>
+        public static string BuildFolder
+        {
+            get
+            {
+                string folder = AppDomain.CurrentDomain.BaseDirectory;
+                while (!File.Exists(Path.Combine(folder, "Jalvavia.sln")))
+                {
+                    folder = Path.GetDirectoryName(folder.TrimEnd(Path.DirectorySeparatorChar));
+                }
+
+                return Path.Combine(folder, "build");
+            }
+        }
+
+        public int Port { get; }
+
+        public string UpdatesFolder { get; }
+
+        public string Url => "http://127.0.0.1:" + Port;
+
+        public string[] Log
+        {
+            get { lock (_log) { return _log.ToArray(); } }
+        }
+
+        /// <summary>settings.json in the storage folder, pointing both clients at this server.</summary>
+        public void WriteSettings(TempHome home)
+        {
+            Directory.CreateDirectory(home.StorageFolder);
+            File.WriteAllText(
+                Path.Combine(home.StorageFolder, "settings.json"),
+                "{\"LicensingApiBaseUrl\":\"" + Url + "\",\"UpdatesManifestUrl\":\"" + Url + "/updates/jalvavia.json\"}");
+        }
+
+        public void Dispose()
+        {
+            try
+            {
+                _process.Kill();
+                _process.WaitForExit(5000);
+            }
+            catch
+            {
+            }
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.Serialization.Json;
 using Jalvavia.AddIn.Models;
 
 namespace Jalvavia.AddIn.Services
@@ -19,7 +20,10 @@ namespace Jalvavia.AddIn.Services
         /// </summary>
         public JalvaviaRuntimeServices()
         {
-            Config = new RuleConfig();
+            // settings.json in the storage folder, when there is one, sets the members it names;
+            // the others keep their defaults.
+            string settingsPath = Path.Combine(StorageFolderPath, "settings.json");
+            Config = File.Exists(settingsPath) ? ReadSettings(settingsPath) : new RuleConfig();
             TemplateStore = new TemplateStore();
             ExcelService = new ExcelInteropService();
             TableBuilder = new InventorTableBuilder();
@@ -77,6 +81,14 @@ namespace Jalvavia.AddIn.Services
         public string RecentFontsPath => Path.Combine(StorageFolderPath, Config.RecentFontsFileName);
         public string LicensePath => Path.Combine(StorageFolderPath, Config.LicenseFileName);
         public string UpdateStatePath => Path.Combine(StorageFolderPath, "update-state.json");
+
+        private static RuleConfig ReadSettings(string path)
+        {
+            using (var stream = File.OpenRead(path))
+            {
+                return (RuleConfig)new DataContractJsonSerializer(typeof(RuleConfig)).ReadObject(stream);
+            }
+        }
 
         /// <summary>
         /// Only the three named files are carried over, and they keep their old names in the new

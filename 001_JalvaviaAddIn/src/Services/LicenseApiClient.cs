@@ -35,12 +35,7 @@ namespace Jalvavia.AddIn.Services
             httpRequest.ContentType = "application/json; charset=utf-8";
             httpRequest.Accept = "application/json";
 
-            using (var stream = httpRequest.GetRequestStream())
-            {
-                ActivateRequestSerializer.WriteObject(stream, request);
-            }
-
-            return SendAndRead(httpRequest);
+            return SendAndRead(httpRequest, stream => ActivateRequestSerializer.WriteObject(stream, request));
         }
 
         public LicenseActionResult StartTrial(StartTrialRequest request)
@@ -50,12 +45,7 @@ namespace Jalvavia.AddIn.Services
             httpRequest.ContentType = "application/json; charset=utf-8";
             httpRequest.Accept = "application/json";
 
-            using (var stream = httpRequest.GetRequestStream())
-            {
-                TrialRequestSerializer.WriteObject(stream, request);
-            }
-
-            return SendAndRead(httpRequest);
+            return SendAndRead(httpRequest, stream => TrialRequestSerializer.WriteObject(stream, request));
         }
 
         public LicenseActionResult Validate(ValidateLicenseRequest request)
@@ -65,18 +55,23 @@ namespace Jalvavia.AddIn.Services
             httpRequest.ContentType = "application/json; charset=utf-8";
             httpRequest.Accept = "application/json";
 
-            using (var stream = httpRequest.GetRequestStream())
-            {
-                ValidateRequestSerializer.WriteObject(stream, request);
-            }
-
-            return SendAndRead(httpRequest);
+            return SendAndRead(httpRequest, stream => ValidateRequestSerializer.WriteObject(stream, request));
         }
 
-        private LicenseActionResult SendAndRead(HttpWebRequest httpRequest)
+        /// <summary>
+        /// The body is written inside the try, because opening the request stream is what
+        /// connects: a server that can't be reached is then a network error, as the offline grace
+        /// period expects, and not an exception.
+        /// </summary>
+        private LicenseActionResult SendAndRead(HttpWebRequest httpRequest, Action<Stream> writeBody)
         {
             try
             {
+                using (var stream = httpRequest.GetRequestStream())
+                {
+                    writeBody(stream);
+                }
+
                 using (var response = (HttpWebResponse)httpRequest.GetResponse())
                 {
                     return ReadResponse(response.GetResponseStream(), response.StatusCode);
