@@ -69,13 +69,13 @@ namespace Jalvavia.Tests
     /// </summary>
     internal sealed class DialogDriver : IDisposable
     {
-        private readonly Queue<Action<Form>> _steps;
+        private readonly List<Action<Form>> _steps;
         private readonly HashSet<Form> _seen;
         private readonly System.Windows.Forms.Timer _timer = new System.Windows.Forms.Timer { Interval = 50 };
 
         public DialogDriver(params Action<Form>[] steps)
         {
-            _steps = new Queue<Action<Form>>(steps);
+            _steps = new List<Action<Form>>(steps);
             _seen = new HashSet<Form>(Application.OpenForms.Cast<Form>());
             _timer.Tick += delegate { Step(); };
             _timer.Start();
@@ -90,34 +90,50 @@ namespace Jalvavia.Tests
 
         public static Action<Form> Press(params string[] texts) => form => FindButton(form, texts).PerformClick();
 
-        public static Action<Form> Do(Action<Form> action) => action;
-
         public static Button FindButton(Control parent, params string[] texts) =>
-            All(parent).OfType<Button>().First(b => texts.Contains(b.Text.Replace("&", string.Empty)));
+            All(parent).OfType<Button>().FirstOrDefault(b => texts.Contains(b.Text.Replace("&", string.Empty)))
+            ?? throw new InvalidOperationException("No button " + string.Join("/", texts) + " yet.");
 
         public static IEnumerable<Control> All(Control parent) =>
             parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
 
         private void Step()
         {
-            Form form = Application.OpenForms.Cast<Form>().LastOrDefault(f => !_seen.Contains(f) && f.Visible);
+            Form form = Application.OpenForms.Cast<Form>().LastOrDefault(f => !_seen.Contains(f) && f.Visible && f.IsHandleCreated);
             if (form == null || _steps.Count == 0)
             {
                 return;
             }
 
+            Action<Form> step = _steps[0];
+            _steps.RemoveAt(0);
             _seen.Add(form);
-            Titles.Add(form.Text);
-            object message = form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(form);
-            if (message != null)
-            {
-                Messages.Add((string)message);
-            }
 
             // Run from the message queue, not inside the tick, so that a dialog the step opens
-            // leaves the timer free to answer it.
-            Action<Form> step = _steps.Dequeue();
-            form.BeginInvoke((Action)(() => step(form)));
+            // leaves the timer free to answer it. A form not ready yet is tried again.
+            form.BeginInvoke((Action)(() =>
+            {
+                object message = form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(form);
+                int titles = Titles.Count;
+                int messages = Messages.Count;
+                Titles.Add(form.Text);
+                if (message != null)
+                {
+                    Messages.Add((string)message);
+                }
+
+                try
+                {
+                    step(form);
+                }
+                catch (InvalidOperationException)
+                {
+                    Titles.RemoveRange(titles, Titles.Count - titles);
+                    Messages.RemoveRange(messages, Messages.Count - messages);
+                    _steps.Insert(0, step);
+                    _seen.Remove(form);
+                }
+            }));
         }
 
         public void Dispose()
