@@ -53,18 +53,23 @@ namespace Jalvavia.Tests
             }
         }
 
+        /// <summary>Opens the drawing in the stand-in and runs Scribe on it, as its button does.</summary>
+        private static ScribeTextReplaceForm Open(TempHome home, Form owner, out DrawingDocument drawing)
+        {
+            var application = new Inventor.Application { MainFrameHWND = owner.Handle.ToInt32() };
+            drawing = (DrawingDocument)application.Documents.Open(home.Write("scribe.json", Drawing));
+            application.ActiveDocument = drawing;
+            new JalvaviaRuntimeServices().ScribeTextReplaceService.Execute(application);
+            return System.Windows.Forms.Application.OpenForms.OfType<ScribeTextReplaceForm>().Single();
+        }
+
         [Fact]
         public void ReplacesWholeTokensOfTheChosenKindsAndUndoes()
         {
             using (var home = new TempHome())
             using (var owner = new Form())
             {
-                var application = new Inventor.Application { MainFrameHWND = owner.Handle.ToInt32() };
-                var drawing = (DrawingDocument)application.Documents.Open(home.Write("scribe.json", Drawing));
-                application.ActiveDocument = drawing;
-
-                new JalvaviaRuntimeServices().ScribeTextReplaceService.Execute(application);
-                ScribeTextReplaceForm form = System.Windows.Forms.Application.OpenForms.OfType<ScribeTextReplaceForm>().Single();
+                ScribeTextReplaceForm form = Open(home, owner, out DrawingDocument drawing);
                 try
                 {
                     SetPair(form, "M10", "M12");
@@ -106,12 +111,7 @@ namespace Jalvavia.Tests
             using (var home = new TempHome())
             using (var owner = new Form())
             {
-                var application = new Inventor.Application { MainFrameHWND = owner.Handle.ToInt32() };
-                var drawing = (DrawingDocument)application.Documents.Open(home.Write("scribe.json", Drawing));
-                application.ActiveDocument = drawing;
-
-                new JalvaviaRuntimeServices().ScribeTextReplaceService.Execute(application);
-                ScribeTextReplaceForm form = System.Windows.Forms.Application.OpenForms.OfType<ScribeTextReplaceForm>().Single();
+                ScribeTextReplaceForm form = Open(home, owner, out DrawingDocument drawing);
                 try
                 {
                     SetPair(form, "M10", "M10 M10");
