@@ -44,7 +44,6 @@ namespace Inventor
 
     public sealed class NameValueMap
     {
-        public int Count => 0;
     }
 
     public sealed class Application
@@ -130,11 +129,9 @@ namespace Inventor
     {
         internal Ribbon(string name)
         {
-            InternalName = name;
             RibbonTabs = new RibbonTabs();
         }
 
-        public string InternalName { get; }
         public RibbonTabs RibbonTabs { get; }
     }
 
@@ -264,11 +261,9 @@ namespace Inventor
         }
     }
 
-    public sealed class ControlDefinitions : IEnumerable
+    public sealed class ControlDefinitions
     {
         private readonly List<ControlDefinition> _definitions = new List<ControlDefinition>();
-
-        public int Count => _definitions.Count;
 
         public ControlDefinition this[string internalName] =>
             _definitions.Find(d => d.InternalName == internalName)
@@ -281,14 +276,12 @@ namespace Inventor
                 throw new ArgumentException("A control definition named " + internalName + " already exists.");
             }
 
-            var button = new ButtonDefinition(displayName, internalName, descriptionText, standardIcon, largeIcon);
+            var button = new ButtonDefinition(displayName, internalName);
             _definitions.Add(button);
             return button;
         }
 
         internal void AddBuiltIn(string internalName, Action action) => _definitions.Add(new ControlDefinition(internalName, internalName, action));
-
-        public IEnumerator GetEnumerator() => _definitions.GetEnumerator();
     }
 
     public class ControlDefinition
@@ -311,17 +304,10 @@ namespace Inventor
 
     public sealed class ButtonDefinition : ControlDefinition
     {
-        internal ButtonDefinition(string displayName, string internalName, string description, object standardIcon, object largeIcon)
+        internal ButtonDefinition(string displayName, string internalName)
             : base(displayName, internalName, null)
         {
-            DescriptionText = description;
-            StandardIcon = standardIcon;
-            LargeIcon = largeIcon;
         }
-
-        public string DescriptionText { get; }
-        public object StandardIcon { get; }
-        public object LargeIcon { get; }
 
         public event ButtonDefinitionSink_OnExecuteEventHandler OnExecute;
 
@@ -341,11 +327,8 @@ namespace Inventor
         internal Transaction(Document document, string displayName)
         {
             _document = document ?? throw new ArgumentNullException(nameof(document));
-            DisplayName = displayName;
             _snapshot = document.Data.ToJson();
         }
-
-        public string DisplayName { get; }
 
         /// <summary>Commits: the state before the transaction becomes the next undo step.</summary>
         public void End() => _document.UndoSteps.Push(_snapshot);

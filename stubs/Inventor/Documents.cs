@@ -3,7 +3,6 @@
 // Assembly, e.g. {"type":"Part","modelStates":[{"name":"[Primary]","parameters":
 // [{"name":"length","expression":"10 mm","units":"mm"}]}]}.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -78,7 +77,7 @@ namespace Inventor
         }
     }
 
-    public sealed class Documents : IEnumerable
+    public sealed class Documents
     {
         private readonly Application _application;
         private readonly Dictionary<string, Document> _open = new Dictionary<string, Document>(StringComparer.OrdinalIgnoreCase);
@@ -87,8 +86,6 @@ namespace Inventor
         {
             _application = application;
         }
-
-        public int Count => _open.Count;
 
         /// <summary>Opens a document file once; a second call returns the same document.</summary>
         public Document Open(string fullDocumentName)
@@ -107,8 +104,6 @@ namespace Inventor
 
         /// <summary>A new, never saved drawing with one 42 x 29.7 cm sheet.</summary>
         public DrawingDocument Add() => (DrawingDocument)Document.Create(_application, new DocumentData(), string.Empty);
-
-        public IEnumerator GetEnumerator() => _open.Values.GetEnumerator();
     }
 
     public abstract class Document
