@@ -72,6 +72,7 @@ namespace Jalvavia.Tests
         private readonly List<Action<Form>> _steps;
         private readonly HashSet<Form> _seen;
         private readonly System.Windows.Forms.Timer _timer = new System.Windows.Forms.Timer { Interval = 50 };
+        private DateTime? _retryUntil;
 
         public DialogDriver(params Action<Form>[] steps)
         {
@@ -100,8 +101,16 @@ namespace Jalvavia.Tests
         private void Step()
         {
             Form form = Application.OpenForms.Cast<Form>().LastOrDefault(f => !_seen.Contains(f) && f.Visible && f.IsHandleCreated);
-            if (form == null || _steps.Count == 0)
+            if (form == null)
             {
+                return;
+            }
+
+            if (_steps.Count == 0)
+            {
+                // A dialog no step expects is closed, so that the test fails instead of waiting.
+                _seen.Add(form);
+                form.BeginInvoke((Action)form.Close);
                 return;
             }
 
@@ -125,9 +134,16 @@ namespace Jalvavia.Tests
                 try
                 {
                     step(form);
+                    _retryUntil = null;
+                }
+                catch (InvalidOperationException) when (DateTime.UtcNow > (_retryUntil ?? DateTime.MaxValue))
+                {
+                    // A step that cannot be done in 30 seconds closes its form, failing the test.
+                    form.Close();
                 }
                 catch (InvalidOperationException)
                 {
+                    _retryUntil = _retryUntil ?? DateTime.UtcNow.AddSeconds(30);
                     Titles.RemoveRange(titles, Titles.Count - titles);
                     Messages.RemoveRange(messages, Messages.Count - messages);
                     _steps.Insert(0, step);

@@ -84,20 +84,22 @@ namespace Jalvavia.Tests
         {
             UpdaterArguments arguments = UpdaterArguments.Parse(new[] { "--version", version, "--download-url", server.Url + "/updates/Jalvavia-Setup.exe" });
             // The updater's awaits come back to its window's thread, as under Application.Run in
-            // its Main. The first new form is the updater's own window, left to run.
+            // its Main. The driver starts once that window is shown, so only its message box is answered.
             SynchronizationContext testContext = SynchronizationContext.Current;
             SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            DialogDriver driver = null;
             try
             {
                 using (var form = new UpdateRunnerForm(arguments))
-                using (var driver = new DialogDriver(shown => { }, DialogDriver.Press("OK")))
                 {
+                    form.Shown += delegate { driver = new DialogDriver(DialogDriver.Press("OK")); };
                     form.ShowDialog();
                     return driver.Messages;
                 }
             }
             finally
             {
+                driver?.Dispose();
                 SynchronizationContext.SetSynchronizationContext(testContext);
             }
         }
