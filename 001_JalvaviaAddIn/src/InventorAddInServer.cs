@@ -83,11 +83,11 @@ namespace Jalvavia.AddIn
                 return;
             }
 
-            // Only the drawing ribbon gets the command buttons; part and assembly ribbons get just
-            // the licence button.
-            AddRibbonUi("Drawing", DrawingTabInternalName, _picassoButton, _scribeButton, _licenseButton);
-            AddRibbonUi("Part", "Jalvavia.Model.Tab.Part", _licenseButton);
-            AddRibbonUi("Assembly", "Jalvavia.Model.Tab.Assembly", _licenseButton);
+            // The drawing ribbon gets the drawing tools; part and assembly ribbons get Mimic-M, which
+            // works on model states, and the licence button.
+            AddRibbonUi("Drawing", DrawingTabInternalName, _picassoButton, _scribeButton, _mimicDrawingButton, _licenseButton);
+            AddRibbonUi("Part", "Jalvavia.Model.Tab.Part", _mimicModelButton, _licenseButton);
+            AddRibbonUi("Assembly", "Jalvavia.Model.Tab.Assembly", _mimicModelButton, _licenseButton);
         }
 
         private void AddRibbonUi(string ribbonName, string tabInternalName, params ButtonDefinition[] buttons)

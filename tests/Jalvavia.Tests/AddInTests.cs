@@ -48,9 +48,9 @@ namespace Jalvavia.Tests
 
                 addIn.Activate(new ApplicationAddInSite(application), true);
 
-                Assert.Equal(new[] { "Jalvavia/Инструменты/Picasso", "Jalvavia/Инструменты/Scribe", "Jalvavia/Инструменты/Лицензия" }, Controls(application, "Drawing"));
-                Assert.Equal(new[] { "Jalvavia/Инструменты/Лицензия" }, Controls(application, "Part"));
-                Assert.Equal(new[] { "Jalvavia/Инструменты/Лицензия" }, Controls(application, "Assembly"));
+                Assert.Equal(new[] { "Jalvavia/Инструменты/Picasso", "Jalvavia/Инструменты/Scribe", "Jalvavia/Инструменты/Mimic-D", "Jalvavia/Инструменты/Лицензия" }, Controls(application, "Drawing"));
+                Assert.Equal(new[] { "Jalvavia/Инструменты/Mimic-M", "Jalvavia/Инструменты/Лицензия" }, Controls(application, "Part"));
+                Assert.Equal(new[] { "Jalvavia/Инструменты/Mimic-M", "Jalvavia/Инструменты/Лицензия" }, Controls(application, "Assembly"));
                 ControlDefinitions definitions = application.CommandManager.ControlDefinitions;
                 Assert.False(definitions["Jalvavia.Picasso"].Enabled);
                 Assert.False(definitions["Jalvavia.Scribe"].Enabled);
@@ -61,8 +61,9 @@ namespace Jalvavia.Tests
                 DeleteTabs(application);
                 application.UserInterfaceManager.UserInterfaceEvents.ResetRibbonInterface();
                 application.UserInterfaceManager.UserInterfaceEvents.ResetRibbonInterface();
-                Assert.Equal(3, Controls(application, "Drawing").Count);
-                Assert.Single(Controls(application, "Part"));
+                Assert.Equal(4, Controls(application, "Drawing").Count);
+                Assert.Equal(2, Controls(application, "Part").Count);
+                Assert.Equal(2, Controls(application, "Assembly").Count);
 
                 addIn.Deactivate();
                 DeleteTabs(application);
