@@ -72,13 +72,14 @@ namespace Jalvavia.Tests
                     Assert.Equal("Данные", Find<ComboBox>(form, "comboBoxSheet").SelectedItem);
                     Assert.Equal("1: 20 мм\r\n2: 20 мм\r\n3: 20 мм", Find<System.Windows.Forms.TextBox>(form, "textBoxColumnValues").Text);
                     Find<System.Windows.Forms.TextBox>(form, "textBoxColumnValues").Text = "1: 30 мм\r\n2: 40 мм\r\n3: 50 мм";
+                    Find<System.Windows.Forms.TextBox>(form, "textBoxRowValues").Text = "1: 12 мм\r\n2: 7 мм\r\n3: 5 мм";
 
                     Click(form, "Создать таблицу", dialogs);
                     Click(form, "Создать таблицу", dialogs);
 
                     Assert.Empty(dialogs);
                     Assert.Equal("120", Find<System.Windows.Forms.TextBox>(form, "textBoxPreviewWidth").Text);
-                    Assert.Equal("18", Find<System.Windows.Forms.TextBox>(form, "textBoxPreviewHeight").Text);
+                    Assert.Equal("24", Find<System.Windows.Forms.TextBox>(form, "textBoxPreviewHeight").Text);
                 }
 
                 Sheet sheet = drawing.Sheets[1];
@@ -90,10 +91,14 @@ namespace Jalvavia.Tests
                 // 3 x 3 cells: 12 vertical and 12 horizontal segments, less the two inside the merged top row.
                 List<SketchLine> lines = sketch.SketchLines.Cast<SketchLine>().ToList();
                 Assert.Equal(22, lines.Count);
-                // Centred 10 cm right of the sheet's middle: columns from x = 25 to 37, the top row from y = 19.4 to 20.
+                // Centred 10 cm right of the sheet's middle: columns from x = 25 to 37, the top row from y = 18.8 to 20.
                 Assert.Equal(
                     new[] { 25.0, 37.0 },
-                    lines.Where(l => l.StartPoint.X == l.EndPoint.X && l.StartPoint.Y > 19.0).Select(l => System.Math.Round(l.StartPoint.X, 6)));
+                    lines.Where(l => l.StartPoint.X == l.EndPoint.X && l.StartPoint.Y > 18.5).Select(l => System.Math.Round(l.StartPoint.X, 6)));
+                // Row 1 (12 mm) is the top row, row 3 (5 mm) the bottom one.
+                Assert.Equal(
+                    new[] { 17.6, 18.1, 18.8, 20.0 },
+                    lines.Where(l => l.StartPoint.Y == l.EndPoint.Y).Select(l => System.Math.Round(l.StartPoint.Y, 6)).Distinct().OrderBy(y => y));
 
                 Assert.Equal(
                     new[] { "Болт", "4", "строка1\nстрока2", "Имя", "Кол-во", "Примечание", "Заголовок" },
@@ -119,6 +124,7 @@ namespace Jalvavia.Tests
 
                     Find<NumericUpDown>(form, "numericAnchorX").Value = -50;
                     Find<System.Windows.Forms.TextBox>(form, "textBoxColumnValues").Text = "1: 15 мм\r\n2: 25,5 мм";
+                    Find<System.Windows.Forms.TextBox>(form, "textBoxRowValues").Text = "1: 12 мм\r\n2: 7 мм";
                     Find<System.Windows.Forms.TextBox>(form, "textBoxTemplateName").Text = "Спецификация";
                     Click(form, "Сохранить как глобальный", dialogs);
                     Click(form, "Сохранить как локальный", dialogs);
@@ -135,6 +141,7 @@ namespace Jalvavia.Tests
                     Assert.Equal(-50.0, template.AnchorX);
                     Assert.Equal(200.0, template.AnchorY);
                     Assert.Equal(new[] { 15.0, 25.5 }, template.ColumnWidths);
+                    Assert.Equal(new[] { 7.0, 12.0 }, template.RowHeights);
                     Assert.Equal("AUTO", template.RangeAddress);
                 }
 
@@ -143,6 +150,7 @@ namespace Jalvavia.Tests
                     Assert.Equal("Спецификация", Find<ComboBox>(form, "comboBoxGlobal").SelectedItem);
                     Assert.Equal(-50m, Find<NumericUpDown>(form, "numericAnchorX").Value);
                     Assert.Equal("1: 15 мм\r\n2: 25.5 мм", Find<System.Windows.Forms.TextBox>(form, "textBoxColumnValues").Text);
+                    Assert.Equal("1: 12 мм\r\n2: 7 мм", Find<System.Windows.Forms.TextBox>(form, "textBoxRowValues").Text);
                 }
             }
         }

@@ -118,7 +118,9 @@ namespace Jalvavia.AddIn.Forms
                 SetValue(numericAnchorX, template.AnchorX);
                 SetValue(numericAnchorY, template.AnchorY);
                 textBoxColumnValues.Text = FormatValues(template.ColumnWidths);
-                textBoxRowValues.Text = FormatValues(template.RowHeights);
+                // RowHeights runs from the table's bottom row up, as the builder reads it; the form
+                // lists the rows from the top, as the Excel sheet does.
+                textBoxRowValues.Text = FormatValues(Enumerable.Reverse(template.RowHeights));
                 checkBoxAutoWidth.Checked = template.AutoFitTableWidth;
                 SetValue(numericTableWidth, template.TargetTableWidth);
                 checkBoxAutoRowHeights.Checked = template.AutoRowHeights;
@@ -150,7 +152,7 @@ namespace Jalvavia.AddIn.Forms
             template.AnchorX = (double)numericAnchorX.Value;
             template.AnchorY = (double)numericAnchorY.Value;
             template.ColumnWidths = ParseValues(textBoxColumnValues.Text, "ширины столбцов");
-            template.RowHeights = ParseValues(textBoxRowValues.Text, "высоты строк");
+            template.RowHeights = Enumerable.Reverse(ParseValues(textBoxRowValues.Text, "высоты строк")).ToList();
             template.AutoFitTableWidth = checkBoxAutoWidth.Checked;
             template.TargetTableWidth = (double)numericTableWidth.Value;
             template.AutoRowHeights = checkBoxAutoRowHeights.Checked;
