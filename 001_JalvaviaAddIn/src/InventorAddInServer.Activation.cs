@@ -105,7 +105,8 @@ namespace Jalvavia.AddIn
         }
 
         /// <summary>
-        /// An icon that cannot be made is logged and left out, so the button still comes.
+        /// The icon conversion is missing on some runtimes; an icon that cannot be made is logged
+        /// and left out, so the button still comes.
         /// </summary>
         private static object TryCreateIcon(string internalName, Func<object> createIcon)
         {

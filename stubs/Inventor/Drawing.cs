@@ -19,7 +19,6 @@ namespace Inventor
     public sealed class Box2d
     {
         public Point2d MinPoint { get; internal set; }
-        public Point2d MaxPoint { get; internal set; }
     }
 
     public sealed class Sheets : ItemList<Sheet>
@@ -212,19 +211,13 @@ namespace Inventor
             set => Text = TextBox.StripMarkup(value);
         }
 
-        /// <summary>The text's extent from its position: 0.35 cm a line, 0.25 cm a character.</summary>
+        /// <summary>The text's extent below its position: 0.35 cm a line.</summary>
         public Box2d RangeBox
         {
             get
             {
-                string[] lines = (Text ?? string.Empty).Split('\n');
-                double width = lines.Max(l => l.TrimEnd('\r').Length) * 0.25;
-                double height = lines.Length * 0.35;
-                return new Box2d
-                {
-                    MinPoint = new Point2d { X = Position.X, Y = Position.Y - height },
-                    MaxPoint = new Point2d { X = Position.X + width, Y = Position.Y }
-                };
+                double height = (Text ?? string.Empty).Split('\n').Length * 0.35;
+                return new Box2d { MinPoint = new Point2d { X = Position.X, Y = Position.Y - height } };
             }
         }
     }

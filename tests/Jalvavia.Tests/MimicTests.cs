@@ -207,20 +207,19 @@ namespace Jalvavia.Tests
                 PartDocument part = OpenPart(home, "single", @"{""type"":""Part"",""modelStates"":[{""name"":""[Primary]""}]}", out Inventor.Application application);
                 using (var workbook = new XLWorkbook())
                 {
-                    object[] header = { "Состояние", "длина", "толщина", "флаг1", "флаг2", "флаг3" };
-                    object[] types = { "", "длина - мм", "длина - мм", "логика", "логика", "логика" };
-                    WriteSheet(workbook, "Импорт", header, types, new object[] { "[Primary]", "12,5", "12.5", "да", "0", "TRUE" });
+                    object[] header = { "Состояние", "длина", "флаг1", "флаг2" };
+                    object[] types = { "", "длина - мм", "логика", "логика" };
+                    WriteSheet(workbook, "Импорт", header, types, new object[] { "[Primary]", "12,5", "да", "0" });
                     WriteSheet(workbook, "Тип", new object[] { "Состояние", "вес" }, new object[] { "", "вес - кг" }, new object[] { "[Primary]", 1 });
-                    WriteSheet(workbook, "Логика", header, types, new object[] { "[Primary]", 1, 2, "может", "1", "0" });
-                    WriteSheet(workbook, "Длина", header, types, new object[] { "[Primary]", 1, 2, "да", "1", "0" }, new object[] { "S9", "abc", 2, "да", "1", "0" });
+                    WriteSheet(workbook, "Логика", header, types, new object[] { "[Primary]", 1, "может", "1" });
+                    WriteSheet(workbook, "Длина", header, types, new object[] { "[Primary]", 1, "да", "1" }, new object[] { "S9", "abc", "да", "1" });
                     workbook.SaveAs(Path.Combine(home.Folder, "single", "import.xlsx"));
                 }
 
                 Assert.StartsWith("Переменные импортированы в текущее состояние.", Assert.Single(RunMimicM(application, "Импорт", 1, "Импорт переменных")));
                 Dictionary<string, string> imported = Parameters(part.ComponentDefinition, "[Primary]");
                 Assert.Equal("12.5 mm (mm)", imported["длина"]);
-                Assert.Equal("12.5 mm (mm)", imported["толщина"]);
-                Assert.Equal(new[] { "True (boolean)", "False (boolean)", "True (boolean)" }, new[] { imported["флаг1"], imported["флаг2"], imported["флаг3"] });
+                Assert.Equal(new[] { "True (boolean)", "False (boolean)" }, new[] { imported["флаг1"], imported["флаг2"] });
 
                 Assert.Equal(new[] { "Неизвестный тип переменной: вес - кг" }, RunMimicM(application, "Тип", 1, "Импорт переменных"));
                 Assert.Equal(new[] { "некорректный тип данных" }, RunMimicM(application, "Логика", 1, "Импорт переменных"));

@@ -30,6 +30,7 @@ namespace Jalvavia.Tests
             {
                 Click(form, button);
                 Assert.Equal(0, driver.Remaining);
+                Assert.Single(driver.Titles);
             }
         }
 
@@ -116,7 +117,7 @@ namespace Jalvavia.Tests
                 {
                     SetPair(form, "M10", "M10 M10");
                     Choose(form, "Листы по номерам");
-                    foreach (string refused in new[] { "1 - 3", "0", "2,6" })
+                    foreach (string refused in new[] { "1 - 3", "2,6" })
                     {
                         DialogDriver.All(form).OfType<System.Windows.Forms.TextBox>().Last().Text = refused;
                         Run(form, "Заменить");

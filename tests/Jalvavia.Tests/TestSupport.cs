@@ -108,9 +108,14 @@ namespace Jalvavia.Tests
 
             if (_steps.Count == 0)
             {
-                // A dialog no step expects is closed, so that the test fails instead of waiting.
+                // A dialog no step expects is recorded and closed, so that the test's assertions on
+                // Titles and Messages fail instead of waiting.
                 _seen.Add(form);
-                form.BeginInvoke((Action)form.Close);
+                form.BeginInvoke((Action)(() =>
+                {
+                    Record(form);
+                    form.Close();
+                }));
                 return;
             }
 
@@ -122,14 +127,9 @@ namespace Jalvavia.Tests
             // leaves the timer free to answer it. A form not ready yet is tried again.
             form.BeginInvoke((Action)(() =>
             {
-                object message = form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(form);
                 int titles = Titles.Count;
                 int messages = Messages.Count;
-                Titles.Add(form.Text);
-                if (message != null)
-                {
-                    Messages.Add((string)message);
-                }
+                Record(form);
 
                 try
                 {
@@ -150,6 +150,16 @@ namespace Jalvavia.Tests
                     _seen.Remove(form);
                 }
             }));
+        }
+
+        private void Record(Form form)
+        {
+            object message = form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(form);
+            Titles.Add(form.Text);
+            if (message != null)
+            {
+                Messages.Add((string)message);
+            }
         }
 
         public void Dispose()

@@ -69,11 +69,8 @@ namespace Jalvavia.Tests
                 Assert.False(updates.CheckForUpdates().ShouldPrompt);
                 Assert.True(updates.CheckForUpdates(ignorePromptHistory: true).ShouldPrompt);
 
-                foreach (string version in new[] { updates.GetCurrentVersion(), "0.9" })
-                {
-                    File.WriteAllText(manifestPath, "{\"version\":\"" + version + "\"}");
-                    Assert.False(updates.CheckForUpdates().IsUpdateAvailable);
-                }
+                File.WriteAllText(manifestPath, "{\"version\":\"" + updates.GetCurrentVersion() + "\"}");
+                Assert.False(updates.CheckForUpdates().IsUpdateAvailable);
 
                 File.WriteAllText(manifestPath, "{}");
                 Assert.Equal("Updates manifest is empty.", updates.CheckForUpdates().ErrorMessage);

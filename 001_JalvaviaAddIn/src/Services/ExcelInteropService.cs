@@ -510,6 +510,8 @@ namespace Jalvavia.AddIn.Services
             object excel;
             try
             {
+                // CreateObject resolves the ProgID as Type.GetTypeFromProgID does on Windows, and
+                // also works on runtimes without unmanaged activation.
                 excel = Microsoft.VisualBasic.Interaction.CreateObject("Excel.Application");
             }
             catch (Exception ex)

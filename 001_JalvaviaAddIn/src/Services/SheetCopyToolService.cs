@@ -826,6 +826,8 @@ namespace Jalvavia.AddIn.Services
             {
                 try
                 {
+                    // CreateObject resolves the ProgID as Type.GetTypeFromProgID does on Windows,
+                    // and also works on runtimes without unmanaged activation.
                     excelApp = Microsoft.VisualBasic.Interaction.CreateObject("Excel.Application");
                 }
                 catch
