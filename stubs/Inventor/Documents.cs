@@ -248,6 +248,9 @@ namespace Inventor
         public ModelState ActiveModelState =>
             _data.ModelStates.Find(s => s.Name == _data.ActiveModelState) ?? _data.ModelStates[0];
 
+        /// <summary>A new state holding a copy of the active state's parameter values.</summary>
+        public ModelState AddCopy(string newName) => AddCopy(newName, null);
+
         /// <summary>A new state holding a copy of the source state's parameter values.</summary>
         public ModelState AddCopy(string newName, ModelState sourceState)
         {

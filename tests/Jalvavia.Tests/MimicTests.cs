@@ -172,16 +172,16 @@ namespace Jalvavia.Tests
                         new object[] { "[Primary]", 100, 5, 0, 1, "А", "нет", "-" },
                         new object[] { "S1", 120, 6, 15, 3, "Б \"В\"", "да", "x" },
                         new object[] { "S2", 130, "", 20, 4, "Г", "нет", "y" },
-                        new object[] { "S3", 140, 8, 25, 5, "Д", "да", "z" });
+                        new object[] { "S3", 140, "", 25, 5, "Д", "да", "z" });
                     workbook.SaveAs(Path.Combine(home.Folder, "model", "states.xlsx"));
                 }
 
-                List<string> said = RunMimicM(application, "Состояния", 2, "Создать состояния");
+                List<string> said = RunMimicM(application, "Состояния", 3, "Создать состояния");
 
                 string report = Assert.Single(said);
-                Assert.StartsWith("1 - состояний обновлено" + System.Environment.NewLine + "1 - состояний создано" + System.Environment.NewLine + "3 - состояний имеет файл", report);
+                Assert.StartsWith("1 - состояний обновлено" + System.Environment.NewLine + "2 - состояний создано" + System.Environment.NewLine + "4 - состояний имеет файл", report);
                 ComponentDefinition definition = part.ComponentDefinition;
-                Assert.Equal(new[] { "[Primary]", "S2", "S1" }, definition.ModelStates.Cast<ModelState>().Select(s => s.Name));
+                Assert.Equal(new[] { "[Primary]", "S2", "S1", "S3" }, definition.ModelStates.Cast<ModelState>().Select(s => s.Name));
                 Assert.Equal("[Primary]", definition.ActiveModelState.Name);
                 Dictionary<string, string> s1 = Parameters(definition, "S1");
                 Assert.Equal("120 mm (mm)", s1["длина"]);
@@ -195,6 +195,8 @@ namespace Jalvavia.Tests
                 Assert.Equal("130 mm (mm)", s2["длина"]);
                 Assert.Equal("7 g (g)", s2["масса"]);
                 Assert.Equal("False (boolean)", s2["флаг"]);
+                // A blank cell of a new state keeps the template state's value.
+                Assert.Equal("5 g (g)", Parameters(definition, "S3")["масса"]);
                 Assert.Equal("100 mm (mm)", Parameters(definition, "[Primary]")["длина"]);
             }
         }

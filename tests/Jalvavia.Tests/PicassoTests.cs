@@ -108,6 +108,45 @@ namespace Jalvavia.Tests
         }
 
         [Fact]
+        public void MergesCutByTheRangeAreClippedAndOnlyTopMergedRowsAreCentred()
+        {
+            using (var home = new TempHome())
+            {
+                var services = new JalvaviaRuntimeServices();
+                TableTemplate left = services.TemplateStore.CreateDefault("Слева");
+                left.ColumnTextAlignments = new List<string> { "left", "left", "left" };
+                services.TemplateStore.Save(services.TemplatesPath, new List<TableTemplate> { left });
+                string excel = Path.Combine(home.Folder, "cut.xlsx");
+                using (var workbook = new XLWorkbook())
+                {
+                    IXLWorksheet sheet = workbook.AddWorksheet("Данные");
+                    sheet.Cell(1, 1).Value = "Имя";
+                    sheet.Cell(1, 3).Value = "Прим";
+                    sheet.Cell(2, 2).Value = "Группа";
+                    sheet.Range("B2:D2").Merge();
+                    sheet.Cell(3, 1).Value = "Болт";
+                    sheet.Cell(3, 3).Value = "итого";
+                    sheet.Range("C3:C4").Merge();
+                    workbook.SaveAs(excel);
+                }
+
+                var dialogs = new List<string>();
+                DrawingDocument drawing;
+                using (PicassoStudioForm form = Open(home, out drawing))
+                {
+                    Find<System.Windows.Forms.TextBox>(form, "textBoxExcel").Text = excel;
+                    Click(form, "Обновить", dialogs);
+                    Click(form, "Создать таблицу", dialogs);
+                    Assert.Empty(dialogs);
+                }
+
+                List<Inventor.TextBox> texts = drawing.Sheets[1].Sketches[1].TextBoxes.Cast<Inventor.TextBox>().ToList();
+                Assert.Equal(new[] { "Болт", "итого", "Группа", "Имя", "Прим" }, texts.Select(t => t.Text));
+                Assert.All(texts, t => Assert.Equal(HorizontalTextAlignmentEnum.kAlignTextLeft, t.HorizontalJustification));
+            }
+        }
+
+        [Fact]
         public void TemplatesAreSavedGlobalAndLocalAndNeedAName()
         {
             using (var home = new TempHome())
@@ -123,6 +162,7 @@ namespace Jalvavia.Tests
                     Assert.False(File.Exists(services.TemplatesPath));
 
                     Find<NumericUpDown>(form, "numericAnchorX").Value = -50;
+                    Find<NumericUpDown>(form, "numericAnchorY").Value = -20;
                     Find<System.Windows.Forms.TextBox>(form, "textBoxColumnValues").Text = "1: 15 мм\r\n2: 25,5 мм";
                     Find<System.Windows.Forms.TextBox>(form, "textBoxRowValues").Text = "1: 12 мм\r\n2: 7 мм";
                     Find<System.Windows.Forms.TextBox>(form, "textBoxTemplateName").Text = "Спецификация";
@@ -139,7 +179,7 @@ namespace Jalvavia.Tests
                     TableTemplate template = Assert.Single(services.TemplateStore.Load(path));
                     Assert.Equal("Спецификация", template.Name);
                     Assert.Equal(-50.0, template.AnchorX);
-                    Assert.Equal(200.0, template.AnchorY);
+                    Assert.Equal(-20.0, template.AnchorY);
                     Assert.Equal(new[] { 15.0, 25.5 }, template.ColumnWidths);
                     Assert.Equal(new[] { 7.0, 12.0 }, template.RowHeights);
                     Assert.Equal("AUTO", template.RangeAddress);

@@ -233,7 +233,7 @@ this.textBoxExcel.Location = new System.Drawing.Point(100, 22);
 this.textBoxExcel.Name = "textBoxExcel";
 this.textBoxExcel.Size = new System.Drawing.Size(510, 20);
 this.textBoxExcel.TabIndex = 2;
-this.textBoxExcel.Text = "listBox1";
+this.textBoxExcel.Text = string.Empty;
 
 this.labelSheet.AutoSize = true;
 this.labelSheet.Location = new System.Drawing.Point(18, 52);
@@ -406,6 +406,7 @@ this.labelPositionHint.Text = "Задаётся положение верхне�
 
 this.numericAnchorY.DecimalPlaces = 2;
 this.numericAnchorY.Maximum = new decimal(new int[] { 2000, 0, 0, 0 });
+this.numericAnchorY.Minimum = new decimal(new int[] { 2000, 0, 0, -2147483648 });
 this.numericAnchorY.Location = new System.Drawing.Point(202, 50);
 this.numericAnchorY.Name = "numericAnchorY";
 this.numericAnchorY.Size = new System.Drawing.Size(111, 20);

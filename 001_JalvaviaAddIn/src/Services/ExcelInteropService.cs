@@ -202,6 +202,11 @@ namespace Jalvavia.AddIn.Services
                                     // merge starts outside the range, nothing is recorded for it.
                                     if (r == relStartRow && c == relStartCol)
                                     {
+                                        // A merge that runs past the range's last row or column
+                                        // is cut at the range's edge.
+                                        mergeRows = Math.Min(mergeRows, rows - relStartRow + 1);
+                                        mergeCols = Math.Min(mergeCols, cols - relStartCol + 1);
+
                                         // Rows are flipped so source row 1 lands at the last
                                         // index. A merge covering source rows
                                         // relStartRow..relStartRow+mergeRows-1 ends up with its

@@ -214,7 +214,7 @@ namespace Jalvavia.AddIn.Services
         {
             int rows = tableData.RangeInfo.RowCount;
             int cols = tableData.RangeInfo.ColCount;
-            int headerRowCount = GetHeaderRowCount(tableData.Merges);
+            int headerRowCount = GetHeaderRowCount(tableData.Merges, rows);
 
             for (int r = 0; r < rows; r++)
             {
@@ -796,10 +796,11 @@ namespace Jalvavia.AddIn.Services
         }
 
         /// <summary>
-        /// Counts the run of consecutive merged rows ending at the highest merged row. Example:
-        /// merges over rows 2–3 and 4 give rows 2 to 4, so 3 header rows.
+        /// Counts the run of consecutive merged rows ending at the table's top row. Example: in 5
+        /// rows, merges over rows 2–3 and 4 give rows 2 to 4, so 3 header rows; with no merge in
+        /// row 4 there are none.
         /// </summary>
-        private static int GetHeaderRowCount(List<MergeCell> merges)
+        private static int GetHeaderRowCount(List<MergeCell> merges, int rowCount)
         {
             if (merges == null || merges.Count == 0)
                 return 0;
@@ -811,7 +812,7 @@ namespace Jalvavia.AddIn.Services
             if (lastMergedRow <= 0)
                 return 0;
 
-            bool[] occupied = new bool[lastMergedRow];
+            bool[] occupied = new bool[rowCount];
             foreach (MergeCell merge in merges)
             {
                 for (int row = merge.Row; row < merge.Row + merge.RowSpan && row < occupied.Length; row++)

@@ -441,11 +441,12 @@ namespace Jalvavia.AddIn.Services
             object parameter = InvokeProperty(userParameters, "Item", new object[] { parameterName });
             // A parameter whose units do not match the column type is deleted and then recreated
             // with the right units, because only its Expression would be replaced otherwise.
-            // Delete failures are ignored, and creation then runs on the same name.
+            // A parameter that Delete leaves in place, such as one in use, is read again and only
+            // its Expression is replaced.
             if (parameter != null && !IsCompatibleParameterType(parameter, type))
             {
                 TryInvoke(parameter, "Delete", null);
-                parameter = null;
+                parameter = InvokeProperty(userParameters, "Item", new object[] { parameterName });
             }
 
             if (parameter == null)
@@ -709,7 +710,7 @@ namespace Jalvavia.AddIn.Services
             try
             {
                 object state = InvokeProperty(modelStates, "Item", new object[] { stateName });
-                TryInvoke(state, "Activate", null);
+                InvokeMethod(state, "Activate", null);
                 return;
             }
             catch
@@ -796,14 +797,15 @@ namespace Jalvavia.AddIn.Services
                 sourceState = InvokeProperty(modelStates, "Item", new object[] { sourceStateName });
             }
 
-            // Each overload is tried in order. The first one that returns an object, or after
-            // which the name exists, wins. Exceptions from an overload that does not match are
-            // swallowed so the next one can run.
+            // Each overload is tried in order, those that take the source state first, because
+            // the name-only ones copy whatever state is active. The first one that returns an
+            // object, or after which the name exists, wins. Exceptions from an overload that does
+            // not match are swallowed so the next one can run.
             Func<object>[] attempts =
             {
-                () => InvokeMethod(modelStates, "AddCopy", new object[] { newStateName }),
                 () => InvokeMethod(modelStates, "AddCopy", new object[] { newStateName, sourceState }),
                 () => InvokeMethod(modelStates, "AddCopy", new object[] { sourceState, newStateName }),
+                () => InvokeMethod(modelStates, "AddCopy", new object[] { newStateName }),
                 () => InvokeMethod(modelStates, "Add", new object[] { newStateName })
             };
 

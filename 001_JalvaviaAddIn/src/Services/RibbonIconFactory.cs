@@ -256,11 +256,15 @@ namespace Jalvavia.AddIn.Services
             }
 
             /// <summary>
-            /// Wraps the bitmap in a COM picture object. The bitmap is not disposed here.
+            /// Wraps the bitmap in a COM picture object, which holds its own copy, and disposes the
+            /// bitmap.
             /// </summary>
             public static object ToPictureDisp(Image image)
             {
-                return GetIPictureDispFromPicture(image);
+                using (image)
+                {
+                    return GetIPictureDispFromPicture(image);
+                }
             }
         }
     }

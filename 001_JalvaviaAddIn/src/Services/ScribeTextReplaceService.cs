@@ -546,12 +546,11 @@ namespace Jalvavia.AddIn.Services
                             sketchEditStarted = true;
                         }
 
-                        // The result is counted even if both setters fail. So unlike
-                        // ReplaceObjectText, a text box here can be reported as changed when it
-                        // was not.
-                        if (!TrySetProperty(textBox, "Text", updated))
+                        // As in ReplaceObjectText, a text box whose setters both fail is not
+                        // counted.
+                        if (!TrySetProperty(textBox, "Text", updated) && !TrySetProperty(textBox, "FormattedText", updated))
                         {
-                            TrySetProperty(textBox, "FormattedText", updated);
+                            continue;
                         }
 
                         result.ChangedObjects++;

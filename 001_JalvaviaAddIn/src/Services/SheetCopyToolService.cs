@@ -28,9 +28,9 @@ namespace Jalvavia.AddIn.Services
 
         /// <summary>
         /// Fallback start position in the model state collection. The collection is 1-based, and
-        /// position 1 is normally the master state.
+        /// position 1 is normally the master state, so the fallback starts after it.
         /// </summary>
-        private const int StartFromIndex = 1;
+        private const int StartFromIndex = 2;
 
         private const int MaxSetsToCreate = 0;
 
