@@ -181,23 +181,23 @@ namespace Jalvavia.AddIn.Services
 
             // Horizontal boundaries work the same way: rowH.Count + 1 lines, each split into one
             // segment per column.
-            double curYy = y0;
+            double lineY = y0;
             for (int r = 0; r <= rowH.Count; r++)
             {
-                double curXx = x0;
+                double segmentX = x0;
                 for (int c = 0; c < colW.Count; c++)
                 {
                     if (!IsHorizontalHidden(r, c, merges))
                     {
                         object line = sketch.SketchLines.AddByTwoPoints(
-                            tg.CreatePoint2d(curXx, curYy),
-                            tg.CreatePoint2d(curXx + colW[c], curYy));
+                            tg.CreatePoint2d(segmentX, lineY),
+                            tg.CreatePoint2d(segmentX + colW[c], lineY));
                         SetConstruction(line, hideGridLines);
                     }
-                    curXx += colW[c];
+                    segmentX += colW[c];
                 }
                 if (r < rowH.Count)
-                    curYy += rowH[r];
+                    lineY += rowH[r];
             }
         }
 
@@ -287,12 +287,10 @@ namespace Jalvavia.AddIn.Services
             Point2d p1 = tg.CreatePoint2d(xLeft + pad, yBottom + height - padY);
             Point2d p2 = tg.CreatePoint2d(xLeft + width - pad, yBottom + padY);
 
-            // This is actually a value in cm, the same unit as the sketch, despite the variable
-            // name.
-            double fontSizeMm = settings.TextHeight * MmToSketchCm;
+            double fontSizeCm = settings.TextHeight * MmToSketchCm;
             // Invariant culture keeps the decimal point as '.', because a comma would break the
             // markup attribute.
-            string fontHeight = fontSizeMm.ToString(CultureInfo.InvariantCulture);
+            string fontHeight = fontSizeCm.ToString(CultureInfo.InvariantCulture);
             string formatted = "<StyleOverride Font='" + settings.FontName +
                                "' FontSize='" + fontHeight +
                                "' Bold='False' Italic='False'>" + EscapeXml(text) + "</StyleOverride>";
@@ -681,9 +679,8 @@ namespace Jalvavia.AddIn.Services
             {
                 string candidate = $"PICASSO_TABLE_{index}";
                 bool used = false;
-                foreach (object item in sheet.Sketches)
+                foreach (DrawingSketch sketch in sheet.Sketches)
                 {
-                    var sketch = (DrawingSketch)item;
                     if (string.Equals(sketch.Name, candidate, StringComparison.OrdinalIgnoreCase))
                     {
                         used = true;
