@@ -8,8 +8,6 @@ using System.Linq;
 using System.Text;
 using System.Windows.Forms;
 using Jalvavia.AddIn.Forms;
-using ButtonsStyle = System.Windows.Forms.MessageBoxButtons;
-using IconStyle = System.Windows.Forms.MessageBoxIcon;
 
 namespace Jalvavia.AddIn.Services
 {
@@ -27,7 +25,7 @@ namespace Jalvavia.AddIn.Services
             Inventor.Document document = application.ActiveDocument;
             if (!(document is Inventor.PartDocument) && !(document is Inventor.AssemblyDocument))
             {
-                MessageBox.Show("Mimic-M работает только в детали или сборке.", "Mimic-M", ButtonsStyle.OK, IconStyle.Warning);
+                MessageBox.Show("Mimic-M работает только в детали или сборке.", "Mimic-M", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
             }
 
@@ -35,7 +33,7 @@ namespace Jalvavia.AddIn.Services
             object modelStates = TryGetProperty(componentDefinition, "ModelStates");
             if (modelStates == null)
             {
-                MessageBox.Show("В этом документе недоступны Model State.", "Mimic-M", ButtonsStyle.OK, IconStyle.Warning);
+                MessageBox.Show("В этом документе недоступны Model State.", "Mimic-M", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
             }
 
@@ -139,7 +137,7 @@ namespace Jalvavia.AddIn.Services
             catch (Exception ex)
             {
                 AppendLog("Не удалось загрузить список листов Excel.", ex);
-                MessageBox.Show("Не удалось загрузить листы Excel.", "Mimic-M", ButtonsStyle.OK, IconStyle.Error);
+                MessageBox.Show("Не удалось загрузить листы Excel.", "Mimic-M", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
 
@@ -154,7 +152,7 @@ namespace Jalvavia.AddIn.Services
                 // Count that cannot be read becomes 0, which also blocks the import.
                 if (ConvertToInt(TryGetProperty(modelStates, "Count")) != 1)
                 {
-                    MessageBox.Show("Импорт переменных доступен только если в файле одно состояние.", "Mimic-M", ButtonsStyle.OK, IconStyle.Warning);
+                    MessageBox.Show("Импорт переменных доступен только если в файле одно состояние.", "Mimic-M", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     return;
                 }
 
@@ -205,7 +203,7 @@ namespace Jalvavia.AddIn.Services
                 string templateStateName = form.SelectedTemplateStateName;
                 if (string.IsNullOrWhiteSpace(templateStateName))
                 {
-                    MessageBox.Show("Выберите шаблонное состояние.", "Mimic-M", ButtonsStyle.OK, IconStyle.Warning);
+                    MessageBox.Show("Выберите шаблонное состояние.", "Mimic-M", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     return;
                 }
 
@@ -214,7 +212,7 @@ namespace Jalvavia.AddIn.Services
                 int anchorRowNumber = FindAnchorRow(rows, templateStateName);
                 if (anchorRowNumber < 0)
                 {
-                    MessageBox.Show("состояние не найдено", "Mimic-M", ButtonsStyle.OK, IconStyle.Warning);
+                    MessageBox.Show("состояние не найдено", "Mimic-M", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     return;
                 }
 
@@ -453,14 +451,14 @@ namespace Jalvavia.AddIn.Services
             {
                 // A new parameter is created with the value already in place, so the Expression
                 // assignment below is only for parameters that already existed.
-                parameter = CreateParameter(userParameters, parameterName, type, rawValue);
+                CreateParameter(userParameters, parameterName, type, rawValue);
                 return;
             }
 
             string expression = BuildExpression(type, rawValue);
-            // TrySetProperty does not catch errors, so a rejected expression reaches the caller,
+            // SetProperty lets errors through, so a rejected expression reaches the caller,
             // where it is logged with its row and column.
-            TrySetProperty(parameter, "Expression", expression);
+            SetProperty(parameter, "Expression", expression);
         }
 
         private static object CreateParameter(object userParameters, string parameterName, MimicValueType type, string rawValue)
@@ -641,7 +639,7 @@ namespace Jalvavia.AddIn.Services
         private static void ShowFriendlyError(Exception ex)
         {
             // An exception with an empty message still produces a readable error.
-            MessageBox.Show(string.IsNullOrWhiteSpace(ex.Message) ? "Произошла ошибка." : ex.Message, "Mimic-M", ButtonsStyle.OK, IconStyle.Error);
+            MessageBox.Show(string.IsNullOrWhiteSpace(ex.Message) ? "Произошла ошибка." : ex.Message, "Mimic-M", MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
 
         private static string GetDocumentDirectory(Inventor.Document document)
@@ -720,7 +718,7 @@ namespace Jalvavia.AddIn.Services
             try
             {
                 object state = InvokeProperty(modelStates, "Item", new object[] { stateName });
-                TrySetProperty(componentDefinition, "ActiveModelState", state);
+                SetProperty(componentDefinition, "ActiveModelState", state);
             }
             catch
             {
@@ -891,7 +889,7 @@ namespace Jalvavia.AddIn.Services
             }
         }
 
-        private static void TrySetProperty(object target, string propertyName, object value)
+        private static void SetProperty(object target, string propertyName, object value)
         {
             if (target == null)
             {
