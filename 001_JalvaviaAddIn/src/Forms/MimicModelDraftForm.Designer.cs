@@ -12,13 +12,13 @@ namespace Jalvavia.AddIn.Forms
         private TextBox textBoxExcel;
         private Label labelSheet;
         private Label labelExcel;
-        private GroupBox groupBox1;
-        private ComboBox comboBox1;
-        private Label label1;
-        private Label label2;
-        private NumericUpDown numericAnchorX;
-        private Button button3;
-        private Button button1;
+        private GroupBox groupBoxCreateMode;
+        private ComboBox comboBoxTemplateState;
+        private Label labelStateCount;
+        private Label labelTemplateState;
+        private NumericUpDown numericStateCount;
+        private Button buttonCreateStates;
+        private Button buttonImportVariables;
 
         public MimicModelDraftForm()
         {
@@ -31,28 +31,28 @@ namespace Jalvavia.AddIn.Forms
 
         public ComboBox SheetComboBox => comboBoxSheet;
 
-        public ComboBox TemplateStateComboBox => comboBox1;
+        public ComboBox TemplateStateComboBox => comboBoxTemplateState;
 
-        public NumericUpDown StateCountNumeric => numericAnchorX;
+        public NumericUpDown StateCountNumeric => numericStateCount;
 
         public Button BrowseExcelButton => buttonBrowse;
 
-        public Button ImportVariablesButton => button1;
+        public Button ImportVariablesButton => buttonImportVariables;
 
-        public Button CreateStatesButton => button3;
+        public Button CreateStatesButton => buttonCreateStates;
 
         public string SelectedSheetName => comboBoxSheet.SelectedItem as string ?? string.Empty;
 
-        public string SelectedTemplateStateName => comboBox1.SelectedItem as string ?? string.Empty;
+        public string SelectedTemplateStateName => comboBoxTemplateState.SelectedItem as string ?? string.Empty;
 
-        public int RequestedStateCount => decimal.ToInt32(numericAnchorX.Value);
+        public int RequestedStateCount => decimal.ToInt32(numericStateCount.Value);
 
         public void SetImportEnabled(bool enabled)
         {
-            button1.Enabled = enabled;
+            buttonImportVariables.Enabled = enabled;
         }
 
-        private void label2_Click(object sender, EventArgs e)
+        private void labelTemplateState_Click(object sender, EventArgs e)
         {
         }
 
@@ -63,11 +63,11 @@ namespace Jalvavia.AddIn.Forms
             labelExcel.Text = "Excel-файл";
             labelSheet.Text = "Лист Excel";
             buttonBrowse.Text = "Обзор";
-            groupBox1.Text = "Режим создания состояний";
-            label2.Text = "Шаблонное состояние";
-            label1.Text = "Количество состояний";
-            button1.Text = "Импорт переменных";
-            button3.Text = "Создать состояния";
+            groupBoxCreateMode.Text = "Режим создания состояний";
+            labelTemplateState.Text = "Шаблонное состояние";
+            labelStateCount.Text = "Количество состояний";
+            buttonImportVariables.Text = "Импорт переменных";
+            buttonCreateStates.Text = "Создать состояния";
         }
 
         protected override void Dispose(bool disposing)
@@ -88,16 +88,16 @@ namespace Jalvavia.AddIn.Forms
             textBoxExcel = new TextBox();
             labelSheet = new Label();
             labelExcel = new Label();
-            groupBox1 = new GroupBox();
-            numericAnchorX = new NumericUpDown();
-            comboBox1 = new ComboBox();
-            label1 = new Label();
-            label2 = new Label();
-            button3 = new Button();
-            button1 = new Button();
+            groupBoxCreateMode = new GroupBox();
+            numericStateCount = new NumericUpDown();
+            comboBoxTemplateState = new ComboBox();
+            labelStateCount = new Label();
+            labelTemplateState = new Label();
+            buttonCreateStates = new Button();
+            buttonImportVariables = new Button();
             groupBoxSource.SuspendLayout();
-            groupBox1.SuspendLayout();
-            ((System.ComponentModel.ISupportInitialize)numericAnchorX).BeginInit();
+            groupBoxCreateMode.SuspendLayout();
+            ((System.ComponentModel.ISupportInitialize)numericStateCount).BeginInit();
             SuspendLayout();
             // 
             // groupBoxSource
@@ -164,100 +164,100 @@ namespace Jalvavia.AddIn.Forms
             labelExcel.TabIndex = 0;
             labelExcel.Text = "Excel-файл";
             // 
-            // groupBox1
+            // groupBoxCreateMode
             // 
-            groupBox1.Controls.Add(numericAnchorX);
-            groupBox1.Controls.Add(comboBox1);
-            groupBox1.Controls.Add(label1);
-            groupBox1.Controls.Add(label2);
-            groupBox1.Location = new System.Drawing.Point(16, 144);
-            groupBox1.Margin = new Padding(4);
-            groupBox1.Name = "groupBox1";
-            groupBox1.Padding = new Padding(4);
-            groupBox1.Size = new System.Drawing.Size(576, 120);
-            groupBox1.TabIndex = 27;
-            groupBox1.TabStop = false;
-            groupBox1.Text = "Режим создания состояний";
+            groupBoxCreateMode.Controls.Add(numericStateCount);
+            groupBoxCreateMode.Controls.Add(comboBoxTemplateState);
+            groupBoxCreateMode.Controls.Add(labelStateCount);
+            groupBoxCreateMode.Controls.Add(labelTemplateState);
+            groupBoxCreateMode.Location = new System.Drawing.Point(16, 144);
+            groupBoxCreateMode.Margin = new Padding(4);
+            groupBoxCreateMode.Name = "groupBoxCreateMode";
+            groupBoxCreateMode.Padding = new Padding(4);
+            groupBoxCreateMode.Size = new System.Drawing.Size(576, 120);
+            groupBoxCreateMode.TabIndex = 27;
+            groupBoxCreateMode.TabStop = false;
+            groupBoxCreateMode.Text = "Режим создания состояний";
             // 
-            // numericAnchorX
+            // numericStateCount
             // 
-            numericAnchorX.Location = new System.Drawing.Point(184, 80);
-            numericAnchorX.Margin = new Padding(4);
-            numericAnchorX.Maximum = new decimal(new int[] { 500, 0, 0, 0 });
-            numericAnchorX.Minimum = new decimal(new int[] { 1, 0, 0, 0 });
-            numericAnchorX.Name = "numericAnchorX";
-            numericAnchorX.Size = new System.Drawing.Size(104, 22);
-            numericAnchorX.TabIndex = 28;
-            numericAnchorX.Value = new decimal(new int[] { 1, 0, 0, 0 });
+            numericStateCount.Location = new System.Drawing.Point(184, 80);
+            numericStateCount.Margin = new Padding(4);
+            numericStateCount.Maximum = new decimal(new int[] { 500, 0, 0, 0 });
+            numericStateCount.Minimum = new decimal(new int[] { 1, 0, 0, 0 });
+            numericStateCount.Name = "numericStateCount";
+            numericStateCount.Size = new System.Drawing.Size(104, 22);
+            numericStateCount.TabIndex = 28;
+            numericStateCount.Value = new decimal(new int[] { 1, 0, 0, 0 });
             // 
-            // comboBox1
+            // comboBoxTemplateState
             // 
-            comboBox1.DropDownStyle = ComboBoxStyle.DropDownList;
-            comboBox1.FormattingEnabled = true;
-            comboBox1.Location = new System.Drawing.Point(184, 40);
-            comboBox1.Margin = new Padding(4);
-            comboBox1.Name = "comboBox1";
-            comboBox1.Size = new System.Drawing.Size(256, 24);
-            comboBox1.TabIndex = 3;
+            comboBoxTemplateState.DropDownStyle = ComboBoxStyle.DropDownList;
+            comboBoxTemplateState.FormattingEnabled = true;
+            comboBoxTemplateState.Location = new System.Drawing.Point(184, 40);
+            comboBoxTemplateState.Margin = new Padding(4);
+            comboBoxTemplateState.Name = "comboBoxTemplateState";
+            comboBoxTemplateState.Size = new System.Drawing.Size(256, 24);
+            comboBoxTemplateState.TabIndex = 3;
             // 
-            // label1
+            // labelStateCount
             // 
-            label1.AutoSize = true;
-            label1.Location = new System.Drawing.Point(16, 80);
-            label1.Margin = new Padding(4, 0, 4, 0);
-            label1.Name = "label1";
-            label1.Size = new System.Drawing.Size(156, 16);
-            label1.TabIndex = 1;
-            label1.Text = "Количество состояний";
+            labelStateCount.AutoSize = true;
+            labelStateCount.Location = new System.Drawing.Point(16, 80);
+            labelStateCount.Margin = new Padding(4, 0, 4, 0);
+            labelStateCount.Name = "labelStateCount";
+            labelStateCount.Size = new System.Drawing.Size(156, 16);
+            labelStateCount.TabIndex = 1;
+            labelStateCount.Text = "Количество состояний";
             // 
-            // label2
+            // labelTemplateState
             // 
-            label2.AutoSize = true;
-            label2.Location = new System.Drawing.Point(16, 40);
-            label2.Margin = new Padding(4, 0, 4, 0);
-            label2.Name = "label2";
-            label2.Size = new System.Drawing.Size(153, 16);
-            label2.TabIndex = 0;
-            label2.Text = "Шаблонное состояние";
-            label2.Click += label2_Click;
+            labelTemplateState.AutoSize = true;
+            labelTemplateState.Location = new System.Drawing.Point(16, 40);
+            labelTemplateState.Margin = new Padding(4, 0, 4, 0);
+            labelTemplateState.Name = "labelTemplateState";
+            labelTemplateState.Size = new System.Drawing.Size(153, 16);
+            labelTemplateState.TabIndex = 0;
+            labelTemplateState.Text = "Шаблонное состояние";
+            labelTemplateState.Click += labelTemplateState_Click;
             // 
-            // button3
+            // buttonCreateStates
             // 
-            button3.Location = new System.Drawing.Point(384, 272);
-            button3.Margin = new Padding(4);
-            button3.Name = "button3";
-            button3.Size = new System.Drawing.Size(192, 28);
-            button3.TabIndex = 30;
-            button3.Text = "Создать состояния";
-            button3.UseVisualStyleBackColor = true;
+            buttonCreateStates.Location = new System.Drawing.Point(384, 272);
+            buttonCreateStates.Margin = new Padding(4);
+            buttonCreateStates.Name = "buttonCreateStates";
+            buttonCreateStates.Size = new System.Drawing.Size(192, 28);
+            buttonCreateStates.TabIndex = 30;
+            buttonCreateStates.Text = "Создать состояния";
+            buttonCreateStates.UseVisualStyleBackColor = true;
             // 
-            // button1
+            // buttonImportVariables
             // 
-            button1.Location = new System.Drawing.Point(32, 272);
-            button1.Margin = new Padding(4);
-            button1.Name = "button1";
-            button1.Size = new System.Drawing.Size(192, 28);
-            button1.TabIndex = 31;
-            button1.Text = "Импорт переменных";
-            button1.UseVisualStyleBackColor = true;
+            buttonImportVariables.Location = new System.Drawing.Point(32, 272);
+            buttonImportVariables.Margin = new Padding(4);
+            buttonImportVariables.Name = "buttonImportVariables";
+            buttonImportVariables.Size = new System.Drawing.Size(192, 28);
+            buttonImportVariables.TabIndex = 31;
+            buttonImportVariables.Text = "Импорт переменных";
+            buttonImportVariables.UseVisualStyleBackColor = true;
             // 
             // MimicModelDraftForm
             // 
             AutoScaleDimensions = new System.Drawing.SizeF(8F, 16F);
             AutoScaleMode = AutoScaleMode.Font;
             ClientSize = new System.Drawing.Size(606, 321);
-            Controls.Add(button1);
-            Controls.Add(button3);
-            Controls.Add(groupBox1);
+            Controls.Add(buttonImportVariables);
+            Controls.Add(buttonCreateStates);
+            Controls.Add(groupBoxCreateMode);
             Controls.Add(groupBoxSource);
             Name = "MimicModelDraftForm";
             StartPosition = FormStartPosition.CenterScreen;
             Text = "Mimic-M Draft";
             groupBoxSource.ResumeLayout(false);
             groupBoxSource.PerformLayout();
-            groupBox1.ResumeLayout(false);
-            groupBox1.PerformLayout();
-            ((System.ComponentModel.ISupportInitialize)numericAnchorX).EndInit();
+            groupBoxCreateMode.ResumeLayout(false);
+            groupBoxCreateMode.PerformLayout();
+            ((System.ComponentModel.ISupportInitialize)numericStateCount).EndInit();
             ResumeLayout(false);
         }
     }
