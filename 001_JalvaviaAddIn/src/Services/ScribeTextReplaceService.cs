@@ -808,7 +808,7 @@ namespace Jalvavia.AddIn.Services
                 };
                 // Pairs with blank find text are dropped here, so ValidateRequest sees only usable
                 // pairs. A blank replace text is kept and deletes the token.
-                request.Pairs.AddRange(((IEnumerable<ScribeTextPair>)form.ReplacementPairs).Where(pair => !string.IsNullOrWhiteSpace(pair.FindText)));
+                request.Pairs.AddRange(form.ReplacementPairs.Where(pair => !string.IsNullOrWhiteSpace(pair.FindText)));
                 return request;
             }
         }

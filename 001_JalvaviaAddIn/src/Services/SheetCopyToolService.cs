@@ -787,9 +787,9 @@ namespace Jalvavia.AddIn.Services
                     }
                 }
 
-                object userParams = TryGetProperty(asmDef, "Parameters");
-                object userParamsCollection = TryGetProperty(userParams, "UserParameters");
-                object parameter = InvokeProperty(userParamsCollection, "Item", new object[] { parameterName });
+                object parameters = TryGetProperty(asmDef, "Parameters");
+                object userParameters = TryGetProperty(parameters, "UserParameters");
+                object parameter = InvokeProperty(userParameters, "Item", new object[] { parameterName });
                 object valueObj = TryGetProperty(parameter, "Value");
                 if (valueObj == null)
                 {
