@@ -50,8 +50,8 @@ namespace Jalvavia.AddIn.Services
         }
 
         /// <summary>
-        /// At 16 px: inset is 1.6, the table is 12.8 across, rowHeight is 3.584, columnWidth is
-        /// (12.8 - 3.584) / 2 = 4.608 and wallWidth is about 4.27. So topY is 5.184 and bottomY is
+        /// At 16 px: inset is 1.6, the table is 12.8 across, rowHeight is 3.584, middleRowHeight is
+        /// (12.8 - 3.584) / 2 = 4.608 and columnWidth is about 4.27. So topY is 5.184 and bottomY is
         /// 9.792.
         /// </summary>
         private static Bitmap CreatePicassoBitmap(int size)
@@ -70,11 +70,11 @@ namespace Jalvavia.AddIn.Services
                 var tableHeight = size - (inset * 2f);
                 var tableWidth = size - (inset * 2f);
                 var rowHeight = tableHeight * 0.28f;
-                var columnWidth = (tableWidth - rowHeight) / 2f;
-                var wallWidth = tableHeight / 3f;
+                var middleRowHeight = (tableWidth - rowHeight) / 2f;
+                var columnWidth = tableHeight / 3f;
 
                 var topY = inset + rowHeight;
-                var bottomY = topY + columnWidth;
+                var bottomY = topY + middleRowHeight;
 
                 pen.LineJoin = System.Drawing.Drawing2D.LineJoin.Round;
                 pen.StartCap = System.Drawing.Drawing2D.LineCap.Round;
@@ -83,20 +83,20 @@ namespace Jalvavia.AddIn.Services
                 graphics.DrawRectangle(pen, inset, inset, tableHeight, tableWidth);
                 graphics.DrawLine(pen, inset, topY, inset + tableHeight, topY);
                 graphics.DrawLine(pen, inset, bottomY, inset + tableHeight, bottomY);
-                graphics.DrawLine(pen, inset + wallWidth, topY, inset + wallWidth, inset + tableWidth);
-                graphics.DrawLine(pen, inset + (wallWidth * 2f), topY, inset + (wallWidth * 2f), inset + tableWidth);
+                graphics.DrawLine(pen, inset + columnWidth, topY, inset + columnWidth, inset + tableWidth);
+                graphics.DrawLine(pen, inset + (columnWidth * 2f), topY, inset + (columnWidth * 2f), inset + tableWidth);
 
-                var bottomStartX = inset + (wallWidth * 2f);
+                var bottomStartX = inset + (columnWidth * 2f);
                 var bottomStartY = bottomY;
 
                 // The dots and strokes are placed relative to the lower-right cell, so they scale
                 // with the table.
-                graphics.FillEllipse(brush, bottomStartX + (wallWidth * 0.46f), bottomStartY + (columnWidth * 0.22f), size <= 16 ? 1.8f : 3.2f, size <= 16 ? 1.8f : 3.2f);
-                graphics.FillEllipse(brush, bottomStartX + (wallWidth * 0.72f), bottomStartY + (columnWidth * 0.05f), size <= 16 ? 1.5f : 2.8f, size <= 16 ? 1.5f : 2.8f);
-                graphics.FillEllipse(brush, bottomStartX + (wallWidth * 0.82f), bottomStartY + (columnWidth * 0.40f), size <= 16 ? 1.3f : 2.4f, size <= 16 ? 1.3f : 2.4f);
-                graphics.FillEllipse(brush, bottomStartX + (wallWidth * 0.56f), bottomStartY + (columnWidth * 0.62f), size <= 16 ? 1.2f : 2.2f, size <= 16 ? 1.2f : 2.2f);
-                graphics.DrawLine(pen, bottomStartX + (wallWidth * 0.78f), bottomStartY + (columnWidth * 0.15f), bottomStartX + (wallWidth * 0.98f), bottomStartY - (columnWidth * 0.10f));
-                graphics.DrawLine(pen, bottomStartX + (wallWidth * 0.70f), bottomStartY + (columnWidth * 0.48f), bottomStartX + (wallWidth * 0.97f), bottomStartY + (columnWidth * 0.52f));
+                graphics.FillEllipse(brush, bottomStartX + (columnWidth * 0.46f), bottomStartY + (middleRowHeight * 0.22f), size <= 16 ? 1.8f : 3.2f, size <= 16 ? 1.8f : 3.2f);
+                graphics.FillEllipse(brush, bottomStartX + (columnWidth * 0.72f), bottomStartY + (middleRowHeight * 0.05f), size <= 16 ? 1.5f : 2.8f, size <= 16 ? 1.5f : 2.8f);
+                graphics.FillEllipse(brush, bottomStartX + (columnWidth * 0.82f), bottomStartY + (middleRowHeight * 0.40f), size <= 16 ? 1.3f : 2.4f, size <= 16 ? 1.3f : 2.4f);
+                graphics.FillEllipse(brush, bottomStartX + (columnWidth * 0.56f), bottomStartY + (middleRowHeight * 0.62f), size <= 16 ? 1.2f : 2.2f, size <= 16 ? 1.2f : 2.2f);
+                graphics.DrawLine(pen, bottomStartX + (columnWidth * 0.78f), bottomStartY + (middleRowHeight * 0.15f), bottomStartX + (columnWidth * 0.98f), bottomStartY - (middleRowHeight * 0.10f));
+                graphics.DrawLine(pen, bottomStartX + (columnWidth * 0.70f), bottomStartY + (middleRowHeight * 0.48f), bottomStartX + (columnWidth * 0.97f), bottomStartY + (middleRowHeight * 0.52f));
             }
 
             return bitmap;
@@ -230,14 +230,14 @@ namespace Jalvavia.AddIn.Services
 
                 // At 32 px the arrow is anchored at (22, 19.12). Its shaft runs from x 17.68 to
                 // 24.4, and the triangle tip sits on the shaft's right end.
-                var tubeX = inset + (width * 0.75f);
-                var tubeY = inset + (height * 0.63f);
-                graphics.DrawLine(pen, tubeX - (width * 0.18f), tubeY, tubeX + (width * 0.1f), tubeY);
+                var arrowX = inset + (width * 0.75f);
+                var arrowY = inset + (height * 0.63f);
+                graphics.DrawLine(pen, arrowX - (width * 0.18f), arrowY, arrowX + (width * 0.1f), arrowY);
                 graphics.FillPolygon(brush, new[]
                 {
-                    new PointF(tubeX + (width * 0.1f), tubeY),
-                    new PointF(tubeX - (width * 0.04f), tubeY - (height * 0.1f)),
-                    new PointF(tubeX - (width * 0.04f), tubeY + (height * 0.1f))
+                    new PointF(arrowX + (width * 0.1f), arrowY),
+                    new PointF(arrowX - (width * 0.04f), arrowY - (height * 0.1f)),
+                    new PointF(arrowX - (width * 0.04f), arrowY + (height * 0.1f))
                 });
             }
 
