@@ -259,8 +259,8 @@ namespace Jalvavia.AddIn.Forms
             try
             {
                 RangeInfo range = _services.ExcelService.GetEffectiveRangeInfo(textBoxExcel.Text.Trim(), sheetName, _current.RangeAddress);
-                textBoxColumnValues.Text = FormatValues(Resize(ParseValues(textBoxColumnValues.Text, "ширины столбцов"), range.ColCount, _current.DefaultColumnWidth));
-                textBoxRowValues.Text = FormatValues(Resize(ParseValues(textBoxRowValues.Text, "высоты строк"), range.RowCount, _current.DefaultRowHeight));
+                textBoxColumnValues.Text = FormatValues(ResizeList(ParseValues(textBoxColumnValues.Text, "ширины столбцов"), range.ColCount, _current.DefaultColumnWidth));
+                textBoxRowValues.Text = FormatValues(ResizeList(ParseValues(textBoxRowValues.Text, "высоты строк"), range.RowCount, _current.DefaultRowHeight));
             }
             catch (Exception ex)
             {
@@ -268,7 +268,7 @@ namespace Jalvavia.AddIn.Forms
             }
         }
 
-        private static List<double> Resize(List<double> values, int count, double fillValue)
+        private static List<double> ResizeList(List<double> values, int count, double fillValue)
         {
             List<double> result = values.Take(count).ToList();
             while (result.Count < count)

@@ -98,7 +98,7 @@ namespace Jalvavia.AddIn.Forms
         }
 
         /// <summary>
-        /// The designer components container is never assigned in the shown code, so it stays null
+        /// The designer components container is never assigned, so it stays null
         /// and only base.Dispose releases the child controls.
         /// </summary>
         protected override void Dispose(bool disposing)
